@@ -17,10 +17,11 @@ def certificate():
     os.makedirs(CA, exist_ok=True)
     key, crt = os.path.join(CA, "hosts.key"), os.path.join(CA, "hosts.crt")
     if not os.path.exists(crt):
+        # Each CA gets its own name, since Mono's store keeps one trusted CA per name.
         def openssl(*args):
             subprocess.run(("openssl",) + args, cwd=CA, check=True, capture_output=True)
         openssl("req", "-x509", "-newkey", "rsa:2048", "-nodes", "-keyout", "ca.key", "-out", "ca.crt", "-days", "3650",
-                "-subj", "/CN=TorteZa stand-in CA", "-addext", "basicConstraints=critical,CA:TRUE",
+                "-subj", "/CN=TorteZa stand-in CA " + os.urandom(4).hex(), "-addext", "basicConstraints=critical,CA:TRUE",
                 "-addext", "keyUsage=critical,keyCertSign,cRLSign")
         with open(os.path.join(CA, "hosts.ext"), "w") as ext:
             ext.write("subjectAltName=" + ",".join("DNS:" + h for h in HOSTS) + "\nextendedKeyUsage=serverAuth\n")
