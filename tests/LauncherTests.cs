@@ -30,6 +30,7 @@ public sealed class LauncherTests : IDisposable {
     public void Dispose() {
         foreach (var file in published) File.WriteAllText(file.Key, file.Value);
         Environment.SetEnvironmentVariable("PATH", path);
+        try { Directory.Delete(home, true); } catch (IOException) { }
     }
 
     // Shows the real window on its own STA thread, as Program.Main does, until it closes. `act` sees each
