@@ -19,6 +19,7 @@ public sealed class LauncherTests : IDisposable {
     static readonly string Service = Path.Combine(Site, "api.adoptium.net", "v3", "assets", "latest", "11", "hotspot");
     readonly string home = Path.Combine(Path.GetTempPath(), "torteza-" + Guid.NewGuid().ToString("N")), data, path = Environment.GetEnvironmentVariable("PATH");
     readonly Dictionary<string, string> published = new[] { Manifest, Service }.ToDictionary(p => p, File.ReadAllText);
+    const string Failed = "Use Open logs for the full startup error.";
     List<string> statuses, opened; bool hidden;
 
     public LauncherTests() {
@@ -42,7 +43,7 @@ public sealed class LauncherTests : IDisposable {
             var form = new MainForm(); var status = form.Controls.OfType<Label>().Last(); var closing = false;
             status.TextChanged += (_, __) => {
                 statuses.Add(status.Text);
-                var click = act != null ? act(status.Text) : status.Text.EndsWith("full startup error.") ? "Close" : null;
+                var click = act != null ? act(status.Text) : status.Text.EndsWith(Failed) ? "Close" : null;
                 if (click != null) form.BeginInvoke((Action)(() => { if (click == "Close") form.Close(); else form.Controls.OfType<Button>().Single(b => b.Text == click).PerformClick(); }));
             };
             form.Shown += (_, __) => opened = new[] { form.Text }.Concat(form.Controls.Cast<Control>().Select(c => c.Text + (c.Enabled ? "" : " (off)"))).ToList();
@@ -59,7 +60,7 @@ public sealed class LauncherTests : IDisposable {
     string AfterAFailedRun(string button) {
         var held = new FileStream(Path.Combine(data, "launcher-update.lock"), FileMode.Create, FileAccess.ReadWrite, FileShare.ReadWrite);
         var failures = new List<string>();
-        var log = Window(text => { if (!text.EndsWith("startup error.")) return null; failures.Add(text); held.Dispose(); return failures.Count == 1 ? button : "Close"; });
+        var log = Window(text => { if (!text.EndsWith(Failed)) return null; failures.Add(text); held.Dispose(); return failures.Count == 1 ? button : "Close"; });
         Assert.StartsWith("Another launcher is updating. Wait for it to finish, then click Retry.", Assert.Single(failures));
         Assert.Contains("Client exited with code 0", log);
         return log;
