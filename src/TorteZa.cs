@@ -108,9 +108,9 @@ sealed class MainForm : Form {
             p.Start(); p.BeginOutputReadLine(); p.BeginErrorReadLine();
             // The window hides only after the client has run for 4 seconds; an exit before that
             // counts as a startup failure below, even with exit code 0.
-            var timer=Stopwatch.StartNew(); bool shown=false;
+            var timer=Stopwatch.StartNew(); bool hidden=false;
             while(!p.WaitForExit(250))
-                if(!shown && timer.ElapsedMilliseconds>=4000) { shown=true; Ui(Hide); }
+                if(!hidden && timer.ElapsedMilliseconds>=4000) { hidden=true; Ui(Hide); }
             // The parameterless wait lets the asynchronous stdout and stderr readers finish, so
             // the last client lines reach the log before the exit code is written.
             p.WaitForExit();
