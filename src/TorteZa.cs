@@ -179,7 +179,7 @@ sealed class LauncherLog : IDisposable {
         foreach(var old in Directory.GetFiles(directory,"launcher-*.log")) {
             // Launcher logs not written for 14 days are deleted; a file that is locked or
             // protected is left for a later run.
-            var time=File.GetLastWriteTimeUtc(old); if(time<DateTime.UtcNow.AddDays(-14)) { try { File.Delete(old); } catch(IOException){ } catch(UnauthorizedAccessException){ } }
+            if(File.GetLastWriteTimeUtc(old)<DateTime.UtcNow.AddDays(-14)) { try { File.Delete(old); } catch(IOException){ } catch(UnauthorizedAccessException){ } }
         }
         FilePath=Path.Combine(directory,"launcher-"+DateTime.UtcNow.ToString("yyyyMMdd-HHmmss-fff")+"-"+Process.GetCurrentProcess().Id+".log");
         writer=new StreamWriter(new FileStream(FilePath,FileMode.CreateNew,FileAccess.Write,FileShare.ReadWrite),new System.Text.UTF8Encoding(false)){AutoFlush=true};
